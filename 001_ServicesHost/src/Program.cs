@@ -4,7 +4,6 @@ using Windows.ApplicationModel.AppService;
 using Windows.Foundation.Collections;
 using Windows.ApplicationModel;
 using Windows.Storage;
-using Windows.UI.Xaml;
 using static ServicesClassLibrary.YouTubeUploader;
 using System.Runtime.ExceptionServices;
 

@@ -178,9 +178,9 @@ namespace ServicesClassLibrary
                         }
                         else
                         {
-                            // A 401 in the message clears the stored token before Fail is
+                            // A 401 from the server clears the stored token before Fail is
                             // reported.
-                            if (HResult == -2146233088 && message.Contains("401"))
+                            if ((progress.Exception as Google.GoogleApiException)?.HttpStatusCode == System.Net.HttpStatusCode.Unauthorized)
                             {
                                 // Invalid credentials
                                 SignOut();
