@@ -73,7 +73,7 @@ namespace ServicesTests
         /// <summary>Runs a program such as ffmpeg to its end and returns what it printed.</summary>
         public static string Run(string program, string arguments)
         {
-            var run = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardInput = true });
+            var run = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true });
             var output = run.StandardOutput.ReadToEnd();
             run.WaitForExit();
             Assert.Equal(0, run.ExitCode);
