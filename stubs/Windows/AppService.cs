@@ -54,20 +54,20 @@ namespace Windows.ApplicationModel.AppService
             ServiceClosed?.Invoke(this, new AppServiceClosedEventArgs());
         }
 
-        internal bool Send(ValueSet message)
+        internal AppServiceResponseStatus Send(ValueSet message)
         {
             lock (this)
             {
                 if (!open)
-                    return false;
+                    return AppServiceResponseStatus.Failure;
                 output.WriteLine(ValueSetLine.Write(message));
                 output.Flush();
-                return true;
+                return AppServiceResponseStatus.Success;
             }
         }
 
         public Task<AppServiceResponse> SendMessageAsync(ValueSet message) =>
-            Task.FromResult(new AppServiceResponse(Send(message) ? AppServiceResponseStatus.Success : AppServiceResponseStatus.Failure));
+            Task.FromResult(new AppServiceResponse(Send(message)));
 
         public void Dispose()
         {
@@ -96,7 +96,7 @@ namespace Windows.ApplicationModel.AppService
         public ValueSet Message { get; }
 
         public Task<AppServiceResponseStatus> SendResponseAsync(ValueSet message) =>
-            Task.FromResult(connection.Send(message) ? AppServiceResponseStatus.Success : AppServiceResponseStatus.Failure);
+            Task.FromResult(connection.Send(message));
     }
 
     public sealed class AppServiceRequestReceivedEventArgs

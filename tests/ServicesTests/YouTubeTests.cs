@@ -17,6 +17,8 @@ namespace ServicesTests
         public const string Channel = "Test Channel";
         public readonly string Folder = HelperProcess.NewFolder();
         public readonly string BaseUri;
+        /// <summary>An 11 MiB file, so that the upload takes two chunks.</summary>
+        public readonly string Video = Path.Combine(HelperProcess.NewFolder(), "video.mp4");
         private readonly Process server;
 
         public YouTubeServerFixture()
@@ -28,6 +30,9 @@ namespace ServicesTests
             BaseUri = $"http://127.0.0.1:{port}/";
             server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "YouTubeServer.dll")}\" {port} {Token} \"{Channel}\" \"{Folder}\"") { RedirectStandardOutput = true });
             Assert.StartsWith("Listening", server.StandardOutput.ReadLine());
+            var bytes = new byte[11 << 20];
+            new Random(1).NextBytes(bytes);
+            File.WriteAllBytes(Video, bytes);
         }
 
         public void Dispose() => server.Kill();
@@ -38,15 +43,11 @@ namespace ServicesTests
         private readonly YouTubeServerFixture server;
         private readonly string dataHome = HelperProcess.NewFolder();
         private readonly string tokenFolder;
-        private readonly string video = Path.Combine(HelperProcess.NewFolder(), "video.mp4");
 
         public YouTubeTests(YouTubeServerFixture server)
         {
             this.server = server;
             tokenFolder = Path.Combine(dataHome, "Packages", Windows.ApplicationModel.Package.Current.Id.FamilyName, "LocalState", "Google.Apis.Auth");
-            var bytes = new byte[11 << 20];
-            new Random(1).NextBytes(bytes);
-            File.WriteAllBytes(video, bytes);
         }
 
         /// <summary>Leaves the stored token that a finished sign-in leaves.</summary>
@@ -68,13 +69,13 @@ namespace ServicesTests
         public void UploadSendsTheFileWithItsDetails()
         {
             SignIn(YouTubeServerFixture.Token);
-            var info = new YouTubeVideoInfo(video) { Title = "Title", Privacy = YouTubeVideoInfo.PrivacyType.Unlisted, Tags = "a,b", CategoryName = "Music" };
+            var info = new YouTubeVideoInfo(server.Video) { Title = "Title", Privacy = YouTubeVideoInfo.PrivacyType.Unlisted, Tags = "a,b", CategoryName = "Music" };
             using var helper = StartUpload(info);
             var status = helper.ReadUntil(ServicesUtil.CommandYouTubeUpdateStatus);
             Assert.Equal(YouTubeUploadStatus.Success, status.GetStatus());
             Assert.Equal(YouTubeServerFixture.Channel, status.GetChannelName());
 
-            Assert.Equal(File.ReadAllBytes(video), File.ReadAllBytes(Path.Combine(server.Folder, status.GetId())));
+            Assert.Equal(File.ReadAllBytes(server.Video), File.ReadAllBytes(Path.Combine(server.Folder, status.GetId())));
             var sent = JsonNode.Parse(File.ReadAllText(Path.Combine(server.Folder, status.GetId() + ".json")));
             Assert.Equal(("Title", "a|b", "10", "unlisted"), ((string)sent["snippet"]["title"], string.Join("|", sent["snippet"]["tags"].AsArray().Select(tag => (string)tag)), (string)sent["snippet"]["categoryId"], (string)sent["status"]["privacyStatus"]));
             Assert.Equal(0, helper.WaitForExit());
@@ -84,7 +85,7 @@ namespace ServicesTests
         public void CancelStopsTheUpload()
         {
             SignIn(YouTubeServerFixture.Token);
-            using var helper = StartUpload(new YouTubeVideoInfo(video));
+            using var helper = StartUpload(new YouTubeVideoInfo(server.Video));
             helper.Send(ServicesUtil.GetYouTubeUploadCancel());
             Assert.Equal(YouTubeUploadStatus.Cancel, helper.ReadUntil(ServicesUtil.CommandYouTubeUpdateStatus).GetStatus());
         }
@@ -103,7 +104,7 @@ namespace ServicesTests
         public void RefusedTokenFailsTheUploadAndIsRemoved()
         {
             SignIn("refused-token");
-            using var helper = StartUpload(new YouTubeVideoInfo(video));
+            using var helper = StartUpload(new YouTubeVideoInfo(server.Video));
             Assert.Equal(YouTubeUploadStatus.Fail, helper.ReadUntil(ServicesUtil.CommandYouTubeUpdateStatus).GetStatus());
             Assert.Empty(Directory.GetFiles(tokenFolder));
         }
