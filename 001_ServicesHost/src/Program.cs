@@ -34,11 +34,15 @@ namespace ServicesHost
 
             AppServiceConnectionStatus status = await Connection.OpenAsync();
 
-            // Status events are forwarded only if the connection opened.
+            // Status events are forwarded only if the connection opened; else the helper ends.
             if (status == AppServiceConnectionStatus.Success)
             {
                 //attach to events coming from YouTubeUploader
                 GetSharedInstance().UploadStatusChanged += Uploader_UploadStatusChanged;
+            }
+            else
+            {
+                CloseConnection();
             }
         }
 

@@ -78,7 +78,7 @@ namespace ServicesClassLibrary
                     RedirectStandardError = true
                 };
 
-                var process = Process.Start(startInfo);
+                using var process = Process.Start(startInfo);
 
                 // stderr is read to the end before WaitForExit so a full pipe cannot stall ffmpeg;
                 // a null line means the stream closed.
@@ -102,6 +102,8 @@ namespace ServicesClassLibrary
                 }
 
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new ArgumentNullException(ConversionFailed);
                 process.Close();
 
                 return true;
@@ -165,7 +167,7 @@ namespace ServicesClassLibrary
                         RedirectStandardOutput = false,
                         RedirectStandardError = true
                     };
-                    var processTrim = Process.Start(trimStartInfo);
+                    using var processTrim = Process.Start(trimStartInfo);
                     while (true)
                     {
                         var line = processTrim.StandardError.ReadLine();
@@ -176,6 +178,8 @@ namespace ServicesClassLibrary
                             throw new ArgumentNullException(ConversionFailed);
                     }
                     processTrim.WaitForExit();
+                    if (processTrim.ExitCode != 0)
+                        throw new ArgumentNullException(ConversionFailed);
                     processTrim.Close();
                 }
                 catch (Exception)
@@ -194,7 +198,7 @@ namespace ServicesClassLibrary
                         RedirectStandardOutput = false,
                         RedirectStandardError = true
                     };
-                    var processReverse = Process.Start(reverseStartInfo);
+                    using var processReverse = Process.Start(reverseStartInfo);
 
                     while (true)
                     {
@@ -209,10 +213,12 @@ namespace ServicesClassLibrary
                         if (match.Success)
                         {
                             var ts = TimeSpan.Parse(match.Groups[1].Value);
-                            progress?.Invoke((ts.TotalSeconds / seconds + i) / (1 + count));
+                            progress?.Invoke((Math.Min(ts.TotalSeconds / length, 1) + i) / (1 + count));
                         }
                     }
                     processReverse.WaitForExit();
+                    if (processReverse.ExitCode != 0)
+                        throw new ArgumentNullException(ConversionFailed);
                     processReverse.Close();
                 }
                 catch (Exception)
@@ -238,7 +244,7 @@ namespace ServicesClassLibrary
                     RedirectStandardOutput = false,
                     RedirectStandardError = true
                 };
-                var process = Process.Start(concatStartInfo);
+                using var process = Process.Start(concatStartInfo);
                 while (true)
                 {
                     var line = process.StandardError.ReadLine();
@@ -249,6 +255,8 @@ namespace ServicesClassLibrary
                         throw new ArgumentNullException(ConversionFailed);
                 }
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new ArgumentNullException(ConversionFailed);
                 process.Close();
             }
             catch (Exception)

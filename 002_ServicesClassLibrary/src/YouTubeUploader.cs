@@ -68,16 +68,16 @@ namespace ServicesClassLibrary
 
         /// <summary>
         /// The caller cannot await this or catch its exceptions; results arrive only through
-        /// UploadStatusChanged, and exceptions other than a cancelled sign-in end it without an
-        /// event.
+        /// UploadStatusChanged, and exceptions other than a cancelled sign-in are reported as Fail.
         /// </summary>
         public async void UploadAsync(YouTubeVideoInfo videoInfo)
         {
+            var tokenSource = new CancellationTokenSource();
             try
             {
                 // Starting another upload replaces this source, so CancelUpload then reaches only
                 // the newest one.
-                cancellationTokenSource = new CancellationTokenSource();
+                cancellationTokenSource = tokenSource;
 
                 UserCredential credential = null;
                 // true makes FileDataStore treat the path as absolute.
@@ -91,7 +91,7 @@ namespace ServicesClassLibrary
                             GoogleClientSecrets.FromStream(stream).Secrets,
                             new[] { YouTubeService.Scope.YoutubeUpload, YouTubeService.Scope.YoutubeReadonly },
                             userId,
-                            cancellationTokenSource.Token,
+                            tokenSource.Token,
                             dataStore);
                     }
                     catch (OperationCanceledException ex)
@@ -104,7 +104,7 @@ namespace ServicesClassLibrary
                 }
 
                 // create service
-                var youtubeService = new YouTubeService(new BaseClientService.Initializer()
+                using var youtubeService = new YouTubeService(new BaseClientService.Initializer()
                 {
                     HttpClientInitializer = credential,
                     ApplicationName = applicationName
@@ -128,20 +128,24 @@ namespace ServicesClassLibrary
                     var request = youtubeService.Videos.Insert(video, "snippet,status", fileStream, "video/*");
                     request.ProgressChanged += OnVideoInsertProgressChanged;
                     request.ResponseReceived += OnVideosInsertRequestResponseReceived;
-                    await request.UploadAsync(cancellationTokenSource.Token);
+                    await request.UploadAsync(tokenSource.Token);
                     request.ProgressChanged -= OnVideoInsertProgressChanged;
                     request.ResponseReceived -= OnVideosInsertRequestResponseReceived;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A cancelled upload has been reported as Cancel through ProgressChanged already.
+                if (!(ex is OperationCanceledException))
+                    UploadStatusChanged?.Invoke(ServicesUtil.GetYouTubeUpdateStatusFail(ex.Message));
                 return;
             }
             finally
             {
-                // Cleared in finally so CancelUpload after the upload ends does nothing.
-                cancellationTokenSource?.Dispose();
-                cancellationTokenSource = null;
+                // Cleared in finally so CancelUpload after the upload ends does nothing; a newer
+                // upload keeps its own source.
+                Interlocked.CompareExchange(ref cancellationTokenSource, null, tokenSource);
+                tokenSource.Dispose();
             }
         }
 

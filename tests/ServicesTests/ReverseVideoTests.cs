@@ -44,6 +44,10 @@ namespace ServicesTests
             var output = Path.Combine(HelperProcess.NewFolder(), "reversed.mp4");
             Assert.Equal(1, Reverse(source, 3, output, Path.GetDirectoryName(output)));
             Assert.Equal(Duration(source), Duration(output), 0.3);
+
+            // ffmpeg failing on a source that is no video fails the job.
+            File.WriteAllText(source, "no video");
+            Assert.True(double.IsNaN(Reverse(source, 3, output, Path.GetDirectoryName(output))));
         }
 
         [Fact]
@@ -54,6 +58,12 @@ namespace ServicesTests
             var output = Path.Combine(folder, "reversed.mp4");
             Assert.Equal(1, Reverse(source, 62, output, folder));
             Assert.Equal(Duration(source), Duration(output), 0.5);
+            Assert.Empty(Directory.GetDirectories(folder));
+
+            // ffmpeg failing on a piece fails the job, and the pieces are removed.
+            var noVideo = Path.Combine(folder, "no video.mp4");
+            File.WriteAllText(noVideo, "no video");
+            Assert.True(double.IsNaN(Reverse(noVideo, 62, Path.Combine(folder, "failed.mp4"), folder)));
             Assert.Empty(Directory.GetDirectories(folder));
 
             // A piece folder that cannot be made fails the job.

@@ -78,6 +78,10 @@ namespace ServicesTests
             Assert.Equal(File.ReadAllBytes(server.Video), File.ReadAllBytes(Path.Combine(server.Folder, status.GetId())));
             var sent = JsonNode.Parse(File.ReadAllText(Path.Combine(server.Folder, status.GetId() + ".json")));
             Assert.Equal(("Title", "a|b", "10", "unlisted"), ((string)sent["snippet"]["title"], string.Join("|", sent["snippet"]["tags"].AsArray().Select(tag => (string)tag)), (string)sent["snippet"]["categoryId"], (string)sent["status"]["privacyStatus"]));
+
+            // A file that cannot be read fails the upload.
+            helper.Send(ServicesUtil.GetYouTubeUploadStart(new YouTubeVideoInfo(Path.Combine(server.Folder, "missing.mp4"))));
+            Assert.Equal(YouTubeUploadStatus.Fail, helper.ReadUntil(ServicesUtil.CommandYouTubeUpdateStatus).GetStatus());
             Assert.Equal(0, helper.WaitForExit());
         }
 
