@@ -35,9 +35,9 @@ namespace ServicesClassLibrary
         private static string ReverseCommand(string source, string output) => $"-y -hide_banner -i \"{source}\" -vf reverse -af areverse -preset ultrafast \"{output}\"";
 
         /// <summary>
-        /// The value after -t is a duration, and the caller passes the piece length here.
+        /// The value after -t is a duration: the piece's length.
         /// </summary>
-        private static string TrimCommand(TimeSpan start, TimeSpan end, string source, string output) => $"-y -i \"{source}\" -ss {start} -t {end} -vcodec copy \"{output}\" -y";
+        private static string TrimCommand(TimeSpan start, TimeSpan length, string source, string output) => $"-y -i \"{source}\" -ss {start} -t {length} -vcodec copy \"{output}\" -y";
 
         /// <summary>
         /// -safe 0 lets the concat list hold absolute paths.
@@ -50,7 +50,6 @@ namespace ServicesClassLibrary
         /// </summary>
         public static bool StartReverseVideo(ReverseVideoInfo videoInfo, Action<double> progress)
         {
-            var exe = FFMpegPath;
             double seconds = videoInfo.SourceFileDuration.TotalSeconds;
             ulong sizeInBytes = videoInfo.SourceFileSize;
 
@@ -58,19 +57,19 @@ namespace ServicesClassLibrary
             // anything longer or larger goes through one-minute pieces.
             if (seconds <= 60 && sizeInBytes < 100 * 1024 * 1024)
             {
-                return StartReverseVideoAlone(exe, seconds, videoInfo, progress);
+                return StartReverseVideoAlone(FFMpegPath, seconds, videoInfo, progress);
             }
 
-            return StartReverseVideoInBatches(exe, seconds, videoInfo, progress);
+            return StartReverseVideoInBatches(FFMpegPath, seconds, videoInfo, progress);
         }
 
         private static bool StartReverseVideoAlone(string exe, double seconds, ReverseVideoInfo videoInfo, Action<double> progress)
         {
-            var filePath = ReverseCommand(videoInfo.SourceFilePath, videoInfo.OutputFilePath);
+            var reverseCommand = ReverseCommand(videoInfo.SourceFilePath, videoInfo.OutputFilePath);
 
             try
             {
-                var startInfo = new ProcessStartInfo(exe, filePath)
+                var startInfo = new ProcessStartInfo(exe, reverseCommand)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -118,8 +117,8 @@ namespace ServicesClassLibrary
         {
             // Piece count rounds up: 150 s is 2 whole minutes plus 30 s, so 3 pieces; 120 s gives
             // exactly 2.
-            int sum_minutes = (int)(seconds / 60);
-            int count = seconds % 60 == 0 ? sum_minutes : sum_minutes + 1;
+            int wholeMinutes = (int)(seconds / 60);
+            int count = seconds % 60 == 0 ? wholeMinutes : wholeMinutes + 1;
 
             // A fresh GUID folder keeps the pieces of separate jobs apart; it is deleted on every
             // exit after creation, while the output file lives outside it.

@@ -171,11 +171,10 @@ namespace ServicesClassLibrary
                 {
                     // Progress while uploading is not forwarded; success arrives through
                     // ResponseReceived instead.
-                    case global::Google.Apis.Upload.UploadStatus.Uploading: break;
-                    case global::Google.Apis.Upload.UploadStatus.Failed:
-                        var HResult = progress.Exception.HResult;
+                    case UploadStatus.Uploading: break;
+                    case UploadStatus.Failed:
                         var message = progress.Exception.Message;
-                        if (HResult == -2146233029)// by cancel
+                        if (progress.Exception.HResult == -2146233029)// by cancel
                         {
                             ValueSet valueSetCancel = ServicesUtil.GetYouTubeUpdateStatusCancel(message);
                             UploadStatusChanged?.Invoke(valueSetCancel);
