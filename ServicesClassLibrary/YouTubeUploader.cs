@@ -68,7 +68,7 @@ namespace ServicesClassLibrary
 
         /// <summary>
         /// The caller cannot await this or catch its exceptions; results arrive only through
-        /// UploadStatusChanged, and exceptions other than a cancelled sign-in are reported as Fail.
+        /// UploadStatusChanged: a cancelled sign-in or upload as Cancel, any other exception as Fail.
         /// </summary>
         public async void UploadAsync(YouTubeVideoInfo videoInfo)
         {
